@@ -18,7 +18,7 @@ namespace KSoRiincBD.ServiceReference
         [OperationContract(Action = "http://kactus/IKSoRiincWCF/AS_DataRequest", ReplyAction = "http://kactus/IKSoRiincWCF/AS_DataRequestResponse"), ServiceKnownType(typeof(object[]))]
         object AS_DataRequest(string ProviderName, object[] Data);
 
-        [OperationContract(Action = "http://kactus/IKSoRiincWCF/AS_GetProviderNames", ReplyAction = "http://kactus/IKSoRiincWCF/AS_GetProviderNamesResponse")]
+        [OperationContract(Action = "http://kactus/IKSoRiincWCF/AS_GetProviderNames", ReplyAction = "http://kactus/IKSoRiincWCF/AS_GetProviderNamesResponse"), ServiceKnownType(typeof(object[]))]
         object AS_GetProviderNames();
 
         [OperationContract(Action = "http://kactus/IKSoRiincWCF/AS_GetParams", ReplyAction = "http://kactus/IKSoRiincWCF/AS_GetParamsResponse"), ServiceKnownType(typeof(object[]))]
