@@ -46,9 +46,8 @@ namespace KSoRiincBD
         {
             this.Set_Appserver(g_valueA, g_valueB);
             // ProgramLogin returns 0 (not 1) when the login itself hits a communication or timeout
-            // error, so this check passes and the caller's retry then runs on a channel that may
-            // not be logged in.
-            if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            // error, with the integer 0 instead of the session's data, so that is a failure too.
+            if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }
@@ -58,8 +57,8 @@ namespace KSoRiincBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // The old channel is replaced without being closed or aborted; only the latest one is
-            // released by Dispose.
+            // The old channel is aborted before it is replaced, so that no session is left open.
+            if (com != null) ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
         }
 
@@ -70,11 +69,13 @@ namespace KSoRiincBD
         #region IAppServer Members
 
         /// <summary>
-        /// Retries once after reconnecting on both CommunicationException and TimeoutException; a
-        /// second failure inside the catch escapes as the raw exception, not as a COMException.
+        /// Retries once after reconnecting on CommunicationException, and on a TimeoutException that
+        /// comes before the operation timeout (Mono's sign of a dropped session); a second failure
+        /// inside the catch escapes as the raw exception, not as a COMException.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
+            DateTime sent = DateTime.UtcNow;
             try
             {
                 object r = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -94,6 +95,10 @@ namespace KSoRiincBD
             }
             catch (TimeoutException ex)
             {
+                // After the full operation timeout the server may already have applied the delta,
+                // so it is not sent again.
+                if (DateTime.UtcNow - sent >= ((IContextChannel)com).OperationTimeout)
+                    throw new COMException(ex.GetType().FullName + Message);
                 InicializaServer();
                 object t = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (t == null) return DBNull.Value; else return t;
@@ -513,6 +518,7 @@ namespace KSoRiincBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
+            DateTime sent = DateTime.UtcNow;
             try
             {
                 object[] temp = (object[])pDataIN;
@@ -536,6 +542,10 @@ namespace KSoRiincBD
             }
             catch (TimeoutException ex)
             {
+                // Retried only before the full operation timeout, as in AS_ApplyUpdates: after it
+                // the server may already have run the statement.
+                if (DateTime.UtcNow - sent >= ((IContextChannel)com).OperationTimeout)
+                    throw new COMException(ex.GetType().FullName + "  " + Message);
                 InicializaServer();
                 object[] temp = (object[])pDataIN;
                 object[] pDataOUT3;

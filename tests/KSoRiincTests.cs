@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KSoRiincBD;
@@ -254,6 +255,26 @@ namespace KSoRiincBD.Tests
 
             COMException ex = Assert.Throws<COMException>(() => generic.Generic(new object[0], out dataOut));
             Assert.Contains("ingrese nuevamente", ex.Message);
+
+            // A write that runs past the operation timeout may be done by the server: it is not sent again.
+            Query(sql, "CREATE TABLE N (I INTEGER); CREATE TABLE LENTO (ID INTEGER);" +
+                "WITH RECURSIVE C(I) AS (SELECT 1 UNION ALL SELECT I + 1 FROM C WHERE I < 400) INSERT INTO N SELECT I FROM C;" +
+                "CREATE TRIGGER LENTO_T AFTER INSERT ON LENTO BEGIN SELECT count(*) FROM N A, N B, N C; END");
+            Func<KSoRiinc> slow = () =>
+            {
+                // Left open: under Mono the stand-in stalls when a channel closes just as it replies.
+                KSoRiinc client = Connect();
+                clients.Remove(client);
+                ((IContextChannel)typeof(KSoRiinc).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).OperationTimeout = TimeSpan.FromMilliseconds(100);
+                return client;
+            };
+            int errors;
+            ex = Assert.Throws<COMException>(() => slow().AS_ApplyUpdates("LENTO", new object[] { new object[] { 1 } }, -1, out errors, ref owner));
+            Assert.Contains("ingrese nuevamente", ex.Message);
+            object rows;
+            string error;
+            Assert.Throws<COMException>(() => slow().EjecutarSQL(new object[] { "INSERT INTO LENTO VALUES (2)" }, out rows, out error));
+            Assert.Equal(new object[] { new object[] { 2L } }, Query(sql, "SELECT count(*) FROM LENTO"));
         }
 
         [Fact]
