@@ -49,23 +49,27 @@ namespace KSoRiincBD.Tests
             this.server = server;
         }
 
-        /// <summary>The server serves a few sessions at once, so each test releases its clients.</summary>
+        /// <summary>
+        /// The server serves a few sessions at once, so each test releases its clients. Mono's listener
+        /// loses a connection that it accepts while it is still closing a session, so the next test waits.
+        /// </summary>
         public void Dispose()
         {
             clients.ForEach(client => client.Dispose());
+            System.Threading.Thread.Sleep(250);
         }
 
-        private KSoRiinc Client()
+        private KSoRiinc Client(string address = null)
         {
             KSoRiinc client = new KSoRiinc();
-            client.Set_Appserver(server.Address, "KSoRiincWCF");
+            client.Set_Appserver(address ?? server.Address, "KSoRiincWCF");
             clients.Add(client);
             return client;
         }
 
-        private KSoRiinc Connect(string user = "ana")
+        private KSoRiinc Connect(string user = "ana", string address = null)
         {
-            KSoRiinc client = Client();
+            KSoRiinc client = Client(address);
             object dataOut;
             string error;
             Assert.Equal(0, client.ProgramLogin(new object[] { user, "clave" }, out dataOut, out error));
@@ -260,10 +264,12 @@ namespace KSoRiincBD.Tests
             Query(sql, "CREATE TABLE N (I INTEGER); CREATE TABLE LENTO (ID INTEGER);" +
                 "WITH RECURSIVE C(I) AS (SELECT 1 UNION ALL SELECT I + 1 FROM C WHERE I < 400) INSERT INTO N SELECT I FROM C;" +
                 "CREATE TRIGGER LENTO_T AFTER INSERT ON LENTO BEGIN SELECT count(*) FROM N A, N B, N C; END");
+            // The timed-out clients are left open, on a host of their own that is dropped at the end, so
+            // that their sessions do not close on the shared host while it accepts later connections.
+            ServerFixture other = new ServerFixture();
             Func<KSoRiinc> slow = () =>
             {
-                // Left open: under Mono the stand-in stalls when a channel closes just as it replies.
-                KSoRiinc client = Connect();
+                KSoRiinc client = Connect("ana", other.Address);
                 clients.Remove(client);
                 ((IContextChannel)typeof(KSoRiinc).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).OperationTimeout = TimeSpan.FromMilliseconds(100);
                 return client;
@@ -275,6 +281,7 @@ namespace KSoRiincBD.Tests
             string error;
             Assert.Throws<COMException>(() => slow().EjecutarSQL(new object[] { "INSERT INTO LENTO VALUES (2)" }, out rows, out error));
             Assert.Equal(new object[] { new object[] { 2L } }, Query(sql, "SELECT count(*) FROM LENTO"));
+            other.Dispose();
         }
 
         [Fact]
