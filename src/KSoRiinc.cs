@@ -1,5 +1,4 @@
 using System;
-using System.Dynamic;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KSoRiincBD.ServiceReference;
@@ -87,7 +86,7 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object s = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -138,14 +137,14 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object s = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params2, ref OwnerData);
                 Params = "";
                 return s;
             }
-            catch (TimeoutException ex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object t = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Params2, ref OwnerData);
@@ -179,7 +178,7 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, temp);
@@ -204,7 +203,7 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -229,7 +228,7 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -254,7 +253,7 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -531,7 +530,7 @@ namespace KSoRiincBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object[] temp = (object[])pDataIN;
