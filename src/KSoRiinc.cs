@@ -23,8 +23,8 @@ namespace KSoRiincBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_serverAddress;
+        private string g_serviceName;
 
         /// <summary>
         /// Appended to the exception type name for communication and timeout errors in calls that
@@ -43,7 +43,7 @@ namespace KSoRiincBD
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_serverAddress, g_serviceName);
             // ProgramLogin returns 0 (not 1) when the login itself hits a communication or timeout
             // error, with the integer 0 instead of the session's data, so that is a failure too.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
@@ -54,8 +54,8 @@ namespace KSoRiincBD
 
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_serverAddress = valueA;
+            g_serviceName = valueB;
             // The old channel is aborted before it is replaced, so that no session is left open.
             if (com != null) ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
