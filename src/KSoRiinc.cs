@@ -118,7 +118,7 @@ namespace KSoRiincBD
             object[] Params2;
             // A scalar parameter is wrapped in a one-element array, e.g. 5 becomes { 5 }. An array
             // is passed through as it is.
-            if (Params is object[] && !(Params is DBNull)) Params2 = (object[])Params;
+            if (Params is object[]) Params2 = (object[])Params;
             else
             {
                 Params2 = new object[1];
@@ -321,10 +321,9 @@ namespace KSoRiincBD
             try
             {
                 g_data_in = p_data_in;
-                object[] temp = (object[])p_data_in;
                 object[] pDataOUT;
 
-                int result = com.ProgramLogin(temp, out pDataOUT, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out pDataOUT, out p_txtError);
                 p_data_out = pDataOUT;
                 return result;
             }
@@ -441,9 +440,8 @@ namespace KSoRiincBD
         {
             try
             {
-                object[] temp = (object[])pArrPrograma;
                 object[] pDataOUT2;
-                com.BuscarPathProgramaArreglo(temp, pStParams, pStTipUsua, pStCodUsua, out pDataOUT2);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUT2);
                 pDataOUT = pDataOUT2;
             }
             catch (FaultException ex)
@@ -468,9 +466,7 @@ namespace KSoRiincBD
         {
             try
             {
-                object[] temp = (object[])pDataIN;
-                int result = com.GenerarRMT(temp);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -494,8 +490,7 @@ namespace KSoRiincBD
         {
             try
             {
-                object[] temp = (object[])pDataIN;
-                com.AsignaEmpresa(temp);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -520,9 +515,8 @@ namespace KSoRiincBD
             DateTime sent = DateTime.UtcNow;
             try
             {
-                object[] temp = (object[])pDataIN;
                 object[] pDataOUT2;
-                int result = com.EjecutarSQL(temp, out pDataOUT2, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUT2, out pStError);
                 pDataOUT = pDataOUT2;
                 return result;
             }
@@ -533,9 +527,8 @@ namespace KSoRiincBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object[] temp = (object[])pDataIN;
                 object[] pDataOUT3;
-                int s = com.EjecutarSQL(temp, out pDataOUT3, out pStError);
+                int s = com.EjecutarSQL((object[])pDataIN, out pDataOUT3, out pStError);
                 pDataOUT = pDataOUT3;
                 return s;
             }
@@ -546,9 +539,8 @@ namespace KSoRiincBD
                 if (DateTime.UtcNow - sent >= ((IContextChannel)com).OperationTimeout)
                     throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
                 InicializaServer();
-                object[] temp = (object[])pDataIN;
                 object[] pDataOUT3;
-                int t = com.EjecutarSQL(temp, out pDataOUT3, out pStError);
+                int t = com.EjecutarSQL((object[])pDataIN, out pDataOUT3, out pStError);
                 pDataOUT = pDataOUT3;
                 return t;
             }
